@@ -90,9 +90,7 @@ namespace NGMailDelivery
             {
                 // Append log entry
                 StringBuilder sbLog = new StringBuilder();
-                // "hh" is the 12-hour clock with no AM/PM marker, so 01:00 and 13:00 look the same
-                // in the log.
-                sbLog.Append(DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd hh:mm:ss:\t"));
+                sbLog.Append(DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss:\t"));
                 sbLog.Append(strMessage);
                 sbLog.Append("\r\n");
                 File.AppendAllText(m_logfilePath, sbLog.ToString());
