@@ -120,10 +120,7 @@ namespace NGMailDelivery
                 byte[] tmpByte = Convert.FromBase64String(strEncoded);
                 string sTmp = System.Text.Encoding.UTF8.GetString(tmpByte);
                 if (sTmp.StartsWith("(-_-)"))
-                {
-                    sTmp = sTmp.Substring(5);
-                    return sTmp;
-                }
+                    return sTmp.Substring(5);
             }
             catch (Exception)
             {
