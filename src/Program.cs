@@ -90,7 +90,7 @@ namespace NGMailDelivery
             {
                 // Append log entry
                 StringBuilder sbLog = new StringBuilder();
-                sbLog.Append(DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss:\t"));
+                sbLog.Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:\t"));
                 sbLog.Append(strMessage);
                 sbLog.Append("\r\n");
                 File.AppendAllText(m_logfilePath, sbLog.ToString());
