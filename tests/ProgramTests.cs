@@ -100,8 +100,6 @@ namespace NGMailDelivery.Tests
             for (int i = 0; i < 4; i++)
                 calls.Add(new[] { string.Join("|", Config().Split('|').Where((f, j) => j != i)) });
             calls.Add(new[] { Config().Replace("port:" + m_port, "port:smtp") });
-            calls.Add(new[] { Config().Replace(B("localhost"),
-                Convert.ToBase64String(Encoding.UTF8.GetBytes("localhost"))) });
             calls.Add(new[] { Config().Replace(B("localhost"), "localhost") });
 
             foreach (string[] args in calls)
